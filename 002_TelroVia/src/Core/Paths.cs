@@ -6,7 +6,7 @@
  */
 namespace TelroVia.Core;
 
-public static class Paths
+public static partial class Paths
 {
     /// <summary>App data folder name.</summary>
     public const string ClientFolder = "TelroVia";
