@@ -88,7 +88,7 @@ public sealed class TicketsView : UserControl, IView
         stack.Children.Add(Build.Title("پشتیبانی"));
         stack.Children.Add(new TextBlock { Text = text, Style = Build.StyleOf("RowSub"), Margin = new Thickness(0, 4, 0, 12) });
         var act = new Button { Style = Build.StyleOf("BtnPrimary"), Content = button, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 160 };
-        act.Click += (_, _) => _w.Go(view, save: true, push: false);
+        act.Click += (_, _) => _w.Go(view, push: false);
         stack.Children.Add(act);
         _root.Children.Add(new Border { Style = Build.StyleOf("Card"), Child = stack });
     }
