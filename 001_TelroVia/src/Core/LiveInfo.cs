@@ -17,7 +17,7 @@ public sealed record Sample(double T, double? MatchIcmp, double? MatchTcp, doubl
 }
 
 /// <summary>Live session state. <see cref="Idle"/> when there's nothing to show.</summary>
-public sealed record LiveInfo(bool Active, string? File = null, double Start = 0, double Elapsed = 0,
+public sealed record LiveInfo(bool Active = false, string? File = null, double Start = 0, double Elapsed = 0,
     string? Target = null, Sample? Last = null, string? LastFile = null)
 {
     public static readonly LiveInfo Idle = new(Active: false);

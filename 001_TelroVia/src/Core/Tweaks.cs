@@ -80,6 +80,56 @@ public sealed class Tweaks
         _log(r.Code == 0 ? $"جست‌وجوی خودکار وای‌فای ({a}) دوباره روشن شد" : "روشن کردن دوباره‌ی جست‌وجوی وای‌فای ناموفق بود: " + r.Out);
     }
 
+    /// <summary>Called every few seconds: the Wi-Fi guard, the heavy-traffic warning and the game priority boost.</summary>
+    public void Tick()
+    {
+        var live = _e.Recorder?.Live ?? LiveInfo.Idle;
+        var now = DateTime.UtcNow;
+        var up = _e.Uplink ?? WinNet.FindUplink();
+        if (live.Active) _lastMatch = now;
+
+        // Wi-Fi guard: after 45 s of a live match on Wi-Fi, background scanning stops; back 5 min after the match
+        if (_e.Prefs.WifiGuard && live.Active && live.Elapsed >= WifiGuardAfter && up is { Wifi: true } && _wifiOff == null)
+            WifiScan(up.Alias, false);
+        else if (_wifiOff != null && (!_e.Prefs.WifiGuard || (!live.Active && now - _lastMatch >= WifiRestoreGrace)))
+            RestoreWifi();
+
+        // heavy traffic on the uplink during a match (downloads, streams) is warned about once per match
+        if (live.Active && up != null && UplinkBytes(up.IfIndex) is { } bytes)
+        {
+            if (_last is { } l && (now - l.at).TotalSeconds > 0)
+            {
+                double mbps = (bytes - l.bytes) * 8 / 1e6 / (now - l.at).TotalSeconds;
+                _heavyTicks = mbps > HeavyMbps ? _heavyTicks + 1 : 0;
+                if (_heavyTicks >= 2 && !_heavyWarned)
+                {
+                    _heavyWarned = true;
+                    _log($"ترافیک سنگین دیگری حین مسابقه ({mbps:0.#} Mbps)");
+                    _toast("ترافیک سنگین دیگری (دانلود یا پخش) روی اینترنت هست؛ پینگ بازی بالا می‌رود", "warn");
+                }
+            }
+            _last = (bytes, now);
+        }
+        else if (!live.Active) { _last = null; _heavyTicks = 0; _heavyWarned = false; }
+
+        // game priority: each running game process once
+        if (!_e.Prefs.GamePriority) return;
+        var pids = WinNet.PidsByName([Plan.GameExe]).Select(p => p.Pid).ToHashSet();
+        _boosted.IntersectWith(pids);
+        foreach (var pid in pids.Where(p => !_boosted.Contains(p)))
+        {
+            try
+            {
+                using var proc = System.Diagnostics.Process.GetProcessById(pid);
+                proc.PriorityClass = System.Diagnostics.ProcessPriorityClass.High;
+                _log($"اولویت پردازش بازی (PID {pid}) بالا برده شد");
+            }
+            catch (Exception e) when (e is InvalidOperationException or ArgumentException or System.ComponentModel.Win32Exception)
+            { _log("بالا بردن اولویت بازی ناموفق بود: " + e.Message); }
+            _boosted.Add(pid);
+        }
+    }
+
     /// <summary>Anything a previous run left switched off, back on. The file survives a hard exit, not just a soft close.
     /// The marker is deleted even when netsh fails, so a bad entry is not retried on every start.</summary>
     public static void StartupRestore(Action<string> log)

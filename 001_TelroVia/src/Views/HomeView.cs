@@ -466,6 +466,22 @@ public sealed partial class HomeView : UserControl, IView
         }
     }
 
+    /// <summary>نتیجه‌ی یک تست (تازه یا آخرین نتیجه‌ی ذخیره‌شده) در کارت پینگ</summary>
+    private void ShowPing(PingResult? r, bool fresh)
+    {
+        if (r == null) { PingValue.Visibility = SpeedRow.Visibility = Visibility.Collapsed; PingSub.Text = ""; return; }
+        if (r.Ms is { } ms) SetPingValue(Fmt.R(ms) + " ms", false);
+        else SetPingValue("بدون پاسخ", true);
+        bool speed = r.Down != null || r.Up != null;
+        SpeedRow.Visibility = speed ? Visibility.Visible : Visibility.Collapsed;
+        DownValue.Text = r.Down is { } d ? Fmt.Mbps(d) : "—";
+        UpValue.Text = r.Up is { } u ? Fmt.Mbps(u) : "—";
+        PingSub.Text = (fresh ? "همین الان" : "آخرین تست: " + Fmt.When(r.Ts, true))
+            + (r.Tunnel ? " · از تونل" : " · بدون تونل")
+            + (r.Target is { } t ? " · تا " + Fmt.Iso(t) : "")
+            + (speed ? (r.SpeedThroughTunnel ? " · سرعت از تونل" : " · سرعت بدون تونل") : "");
+    }
+
     private void SetPingValue(string text, bool none)
     {
         PingValue.Visibility = Visibility.Visible;

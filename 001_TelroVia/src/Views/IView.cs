@@ -1,7 +1,13 @@
 namespace TelroVia.Views;
 
 /// <summary>یک دکمه‌ی بالای نما: آیکن، متن راهنما، کار و قرمز بودن.</summary>
-public sealed record TopAction(string Icon, string Label, Action Run, bool Danger = false);
+public sealed class TopAction(string icon, string label, Action run, bool danger = false)
+{
+    public string Icon { get; } = icon;
+    public string Label { get; } = label;
+    public Action Run { get; } = run;
+    public bool Danger { get; } = danger;
+}
 
 /// <summary>نمایی که MainWindow.Go نشانش می‌دهد.</summary>
 public interface IView
