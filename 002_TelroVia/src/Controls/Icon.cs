@@ -48,6 +48,10 @@ public sealed class Icon : FrameworkElement
         ["image"] = "M3 5 H21 V19 H3 Z M3 16 L9 11 L14 15 L17 13 L21 16 M15 9 A1.5 1.5 0 1 1 14.99 9 Z",
         ["play"] = "M7 4 L19 12 L7 20 Z",
         ["pause"] = "M8 5 V19 M16 5 V19",
+        ["trash"] = "M4 7 H20 M9 7 V4 H15 V7 M6 7 L7 20 H17 L18 7 M10 11 V16 M14 11 V16",
+        ["phone"] = "M7 2 H17 V22 H7 Z M11 18 H13",
+        ["traffic"] = "M8 20 V4 M4 8 L8 4 L12 8 M16 4 V20 M12 16 L16 20 L20 16",
+        ["calendar"] = "M4 6 H20 V20 H4 Z M4 10 H20 M8 3 V7 M16 3 V7",
     };
 
     private static readonly Dictionary<string, Geometry> Cache = new();
