@@ -22,4 +22,14 @@ public sealed class NetTests
         Assert.False(WinNet.IsPrivateOrLoopback("172.32.0.5"));
         Assert.False(WinNet.IsPrivateOrLoopback("8.8.4.4"));
     }
+
+    [Fact]
+    public void Tcp_ping_times_a_refused_connection()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Assert.NotNull(WinNet.TcpPing("127.0.0.1", port, null, 1.0));
+    }
 }

@@ -152,17 +152,17 @@ public static class WinNet
     {
         if (!IPAddress.TryParse(host, out var dst)) return null;
         using var s = new Socket(dst.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        var sw = Stopwatch.StartNew();
         try
         {
             if (src != null) s.Bind(new IPEndPoint(IPAddress.Parse(src), 0));
-            var sw = Stopwatch.StartNew();
             var t = s.ConnectAsync(dst, port);
             if (!t.Wait(TimeSpan.FromSeconds(timeout))) return null;
             return Math.Round(sw.Elapsed.TotalMilliseconds, 1);
         }
         catch (AggregateException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionRefused })
         {
-            return null;
+            return Math.Round(sw.Elapsed.TotalMilliseconds, 1);
         }
         catch (Exception e) when (e is SocketException or AggregateException) { return null; }
     }
@@ -217,9 +217,9 @@ public static class WinNet
             if (r.Row.State != 5 || r.Row.RemoteAddr != dst || (from != 0 && r.Row.LocalAddr != from)) continue; // 5 = ESTABLISHED
             var row = r.Row;
             SetPerTcpConnectionEStats(ref row, 8, [1], 0, 1, 0); // TcpConnectionEstatsFineRtt, EnableCollection
-            var rod = new uint[4];                               // RttUs, MinRttUs, MaxRttUs, SumRttUs
-            if (GetPerTcpConnectionEStats(ref row, 8, 0, 0, 0, 0, 0, 0, rod, 0, 16) == 0 && rod[0] > 0)
-                return Math.Round(rod[0] / 1000.0, 1);
+            var rod = new uint[4];                               // RttVar, MaxRtt, MinRtt, SumRtt (smoothed), in µs
+            if (GetPerTcpConnectionEStats(ref row, 8, 0, 0, 0, 0, 0, 0, rod, 0, 16) == 0 && rod[3] > 0)
+                return Math.Round(rod[3] / 1000.0, 1);
         }
         return null;
     }
