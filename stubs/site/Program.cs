@@ -25,23 +25,25 @@ JsonNode? UserOf(HttpRequest req)
     return h.StartsWith("Bearer ") && tokens.TryGetValue(h[7..], out var u) ? u : null;
 }
 
-JsonObject Account(JsonNode u, string? device)
+JsonObject Account(JsonNode u, string? device, HttpRequest req)
 {
     long total = (long)u["totalBytes"]!, used = (long)u["usedBytes"]!;
     var expires = (string)u["expiresAt"]!;
-    bool active = DateTime.Parse(expires).ToUniversalTime() > DateTime.UtcNow && used < total;
+    var status = used >= total ? "exhausted" : DateTime.Parse(expires).ToUniversalTime() > DateTime.UtcNow ? "active" : "expired";
+    bool active = status == "active";
+    var site = $"{req.Scheme}://{req.Host}";
     return new JsonObject
     {
         ["user"] = new JsonObject { ["firstName"] = (string?)u["firstName"], ["lastName"] = (string?)u["lastName"], ["identifier"] = (string?)u["identifier"] },
         ["traffic"] = new JsonObject { ["totalBytes"] = total, ["usedBytes"] = used, ["remainingBytes"] = Math.Max(0, total - used),
-            ["expiresAt"] = expires, ["status"] = active ? "active" : "expired" },
+            ["expiresAt"] = expires, ["status"] = status },
         ["device"] = device == null ? null : new JsonObject { ["name"] = device },
-        ["links"] = new JsonObject { ["dashboard"] = "/dashboard", ["register"] = "/register", ["forgot"] = "/forgot" },
+        ["links"] = new JsonObject { ["dashboard"] = site + "/dashboard", ["register"] = site + "/register", ["forgot"] = site + "/forgot" },
         ["subscription"] = new JsonObject { ["subscriber"] = true, ["active"] = active, ["plan"] = u["plan"]?.DeepClone(), ["expiresAt"] = expires },
     };
 }
 
-app.MapPost("/api/v1/client/login", (JsonObject body) =>
+app.MapPost("/api/v1/client/login", (JsonObject body, HttpRequest req) =>
 {
     var id = ((string?)body["identifier"])?.Trim();
     var user = users.FirstOrDefault(u => string.Equals((string?)u!["identifier"], id, StringComparison.OrdinalIgnoreCase));
@@ -49,7 +51,7 @@ app.MapPost("/api/v1/client/login", (JsonObject body) =>
         return Error(401, "invalid_credentials", "ایمیل/موبایل یا رمز عبور درست نیست");
     var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
     tokens[token] = user;
-    return Results.Json(new JsonObject { ["token"] = token, ["account"] = Account(user, (string?)body["device"]?["name"]) });
+    return Results.Json(new JsonObject { ["token"] = token, ["account"] = Account(user, (string?)body["device"]?["name"], req) });
 });
 
 app.MapPost("/api/v1/client/logout", (HttpRequest req) =>
@@ -60,7 +62,7 @@ app.MapPost("/api/v1/client/logout", (HttpRequest req) =>
 });
 
 app.MapGet("/api/v1/client/account", (HttpRequest req) =>
-    UserOf(req) is { } u ? Results.Json(Account(u, null)) : Error(401, "unauthorized"));
+    UserOf(req) is { } u ? Results.Json(Account(u, null, req)) : Error(401, "unauthorized"));
 
 app.MapGet("/api/v1/client/servers", (HttpRequest req) =>
 {

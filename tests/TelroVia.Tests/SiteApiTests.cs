@@ -22,6 +22,8 @@ public sealed class SiteApiTests(Site site) : IClassFixture<Site>
         Assert.Equal("active", account.Traffic.Status);
         Assert.Equal(53687091200 - 1073741824, account.Traffic.RemainingBytes);
         Assert.Equal("gold", account.Subscription?.PlanTier);
+        Assert.Equal(site.Base + "/dashboard", account.DashboardUrl);
+        Assert.Equal("exhausted", (await api.Login("spent@example.com", Password, "install-2", "pc")).account.Traffic.Status);
 
         Assert.Equal(User, (await api.Account(token)).Identifier);
         await api.Logout(token);
