@@ -24,12 +24,6 @@ public sealed class NetTests
     }
 
     [Fact]
-    public void Tcp_ping_times_a_refused_connection()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        Assert.NotNull(WinNet.TcpPing("127.0.0.1", port, null, 1.0));
-    }
+    public void Tcp_ping_times_a_refused_connection() =>
+        Assert.NotNull(WinNet.TcpPing("127.0.0.1", Site.FreePort(), null, 1.0));
 }

@@ -19,13 +19,19 @@ public sealed class Site : IDisposable
     readonly Process _p;
     public string Base { get; }
 
-    public Site()
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        Base = $"http://127.0.0.1:{port}";
+        return port;
+    }
+
+    public Site()
+    {
+        Base = $"http://127.0.0.1:{FreePort()}";
         var here = AppContext.BaseDirectory;
         var root = here;
         while (!File.Exists(Path.Combine(root, "TelroVia.sln"))) root = Path.GetDirectoryName(root)!;
