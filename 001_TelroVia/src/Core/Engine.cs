@@ -85,7 +85,9 @@ public sealed class Engine
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
-        var p = Process.Start(psi)!;
+        Process p;
+        try { p = Process.Start(psi)!; }
+        catch { lf.Dispose(); throw; }
         _job.Add(p);
 
         void Sink(object? _, DataReceivedEventArgs e)
@@ -96,13 +98,14 @@ public sealed class Engine
         p.OutputDataReceived += Sink; p.ErrorDataReceived += Sink;
         p.BeginOutputReadLine(); p.BeginErrorReadLine();
         p.StandardInput.Close();
-        _procs[name] = (p, lf);
+        lock (_procs) _procs[name] = (p, lf);
         return p;
     }
 
     private void Stop(string name)
     {
-        if (!_procs.Remove(name, out var pr)) return;
+        (Process P, StreamWriter Log) pr;
+        lock (_procs) if (!_procs.Remove(name, out pr)) return;
         try
         {
             if (!pr.P.HasExited) { pr.P.Kill(); pr.P.WaitForExit(5000); }
@@ -114,7 +117,7 @@ public sealed class Engine
 
     private bool Alive(string name)
     {
-        try { return _procs.TryGetValue(name, out var pr) && !pr.P.HasExited; }
+        try { lock (_procs) return _procs.TryGetValue(name, out var pr) && !pr.P.HasExited; }
         catch (InvalidOperationException) { return false; }
     }
 

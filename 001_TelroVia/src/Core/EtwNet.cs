@@ -162,7 +162,7 @@ namespace TelroVia.Core
         }
 
         /// جریان‌های فعال: IP، پروتکل، پورت، حجم کل و زمان آخرین رخداد (ثانیه).
-        public static List<(string ip, string proto, int port, long bytes, double age)> Flows(double maxAge)
+        public static List<(string ip, string proto, int port, long bytes, double last)> Flows(double maxAge)
         {
             // Entries idle for over 120 seconds are removed whatever maxAge is, and of the rest
             // only those seen within maxAge seconds are returned. Example: with maxAge 10, a flow

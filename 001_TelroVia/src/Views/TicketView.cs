@@ -45,16 +45,18 @@ public sealed class TicketView : UserControl, IView
     private async Task Load()
     {
         if (_id == "" || _busy) return;
+        var id = _id;
         _busy = true;
         try
         {
             if (_t == null) _root.Children.Add(new TextBlock { Style = Build.StyleOf("Hint"), Text = "در حال گرفتن تیکت…", HorizontalAlignment = HorizontalAlignment.Center });
-            var (t, err) = await _w.Svc.Ticket(_id);
-            if (t == null) { _w.Toast(err?.Message ?? "تیکت گرفته نشد", "error"); return; }
+            var (t, err) = await _w.Svc.Ticket(id);
+            if (id != _id) return; // تیکت دیگری باز شده؛ finally آن را می‌گیرد
+            if (t == null) { if (_t == null) _root.Children.Clear(); _w.Toast(err?.Message ?? "تیکت گرفته نشد", "error"); return; }
             _t = t;
             Render();
         }
-        finally { _busy = false; }
+        finally { _busy = false; if (id != _id) _ = Load(); }
     }
 
     private void Render()
