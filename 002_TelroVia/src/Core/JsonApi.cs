@@ -304,8 +304,8 @@ public class JsonApi
     }
 
     /// <summary>
-    /// WebUtility.UrlEncode writes spaces as "+" and percent-encodes reserved characters such as
+    /// Uri.EscapeDataString writes spaces as "%20" and percent-encodes reserved characters such as
     /// "/" and "?".
     /// </summary>
-    protected static string Enc(string s) => WebUtility.UrlEncode(s);
+    protected static string Enc(string s) => Uri.EscapeDataString(s);
 }

@@ -194,11 +194,11 @@ public static class Notify
             if (t.Length > max) t = t[..(char.IsHighSurrogate(t[max - 1]) ? max - 1 : max)].TrimEnd() + "…";
             // XML text excludes U+FFFE/U+FFFF and unpaired surrogates. A UTF-8 round-trip turns any unpaired
             // surrogate (e.g. an emoji cut at the cap) into a replacement character, and the two non-characters
-            // are dropped; the text is then prefixed with a right-to-left mark.
+            // are dropped; text that holds a right-to-left letter is then prefixed with a right-to-left mark.
             t = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(t)).Replace("\uFFFE", "").Replace("\uFFFF", "");
             // Escaping runs last, so &, <, >, quotes and apostrophes cannot break the XML. Empty
             // text returns "", so the body element is omitted.
-            return t.Length == 0 ? "" : System.Security.SecurityElement.Escape("\u200F" + t);
+            return t.Length == 0 ? "" : System.Security.SecurityElement.Escape((t.Any(c => c is >= '\u0590' and <= '\u08FF') ? "\u200F" : "") + t);
         }
         var body = Clean(item.Body, MaxBody);
         return "<toast activationType=\"protocol\" launch=\"ebooster:open\">" +

@@ -37,7 +37,6 @@ public static class Snap
         var target = new RenderTargetBitmap(pw, ph, dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
 
         var visual = new DrawingVisual();
-        var offset = VisualTreeHelper.GetOffset(el);
         using (var dc = visual.RenderOpen())
         {
             // An opaque black backing under the element.
@@ -45,7 +44,7 @@ public static class Snap
             // The matrix maps x to width − x, flipping the picture inside the same box. It applies
             // only when mirrored is true and the window is Persian.
             dc.PushTransform(mirrored && !L.English ? new MatrixTransform(-1, 0, 0, 1, el.ActualWidth, 0) : Transform.Identity);
-            dc.DrawRectangle(new VisualBrush(el) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(offset.X, offset.Y, el.ActualWidth, el.ActualHeight) }, null, new Rect(0, 0, el.ActualWidth, el.ActualHeight));
+            dc.DrawRectangle(new VisualBrush(el) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, el.ActualWidth, el.ActualHeight) }, null, new Rect(0, 0, el.ActualWidth, el.ActualHeight));
             dc.Pop();
         }
         // Drawing is in device-independent units, and the DPI stamped on the target scales it to
