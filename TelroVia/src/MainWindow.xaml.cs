@@ -121,12 +121,12 @@ public partial class MainWindow : Window, IShell
         Main.ScrollToTop();
         CloseDrawer();
         view.Opacity = 0;
-        var y = new System.Windows.Media.TranslateTransform(0, 6);
-        view.RenderTransform = y;
+        var slide = new System.Windows.Media.TranslateTransform(0, 6);
+        view.RenderTransform = slide;
         var dur = TimeSpan.FromMilliseconds(240);
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         view.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, dur) { EasingFunction = ease });
-        y.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, new DoubleAnimation(6, 0, dur) { EasingFunction = ease });
+        slide.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, new DoubleAnimation(6, 0, dur) { EasingFunction = ease });
         ((IView)view).OnShown();
     }
 

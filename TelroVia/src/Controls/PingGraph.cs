@@ -28,8 +28,8 @@ public sealed class PingGraph : FrameworkElement
         FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
     private static readonly Typeface FaceBold = new(Face.FontFamily, FontStyles.Normal,
         FontWeights.SemiBold, FontStretches.Normal);
-    private MatchData? _d;
-    private MatchSummary? _s;
+    private MatchData? _data;
+    private MatchSummary? _summary;
     private double? _hover, _pinned;   // session seconds
     private int? _cursorIndex;
 
@@ -49,8 +49,8 @@ public sealed class PingGraph : FrameworkElement
 
     public void Set(MatchData d, MatchSummary s)
     {
-        _d = d;
-        _s = s;
+        _data = d;
+        _summary = s;
         InvalidateVisual();
     }
 
@@ -78,9 +78,9 @@ public sealed class PingGraph : FrameworkElement
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
-        if (_d is null || _d.Samples.Count == 0)
+        if (_data is null || _data.Samples.Count == 0)
             return;
-        int n = _d.Samples.Count;
+        int n = _data.Samples.Count;
         int cur = _cursorIndex ?? (n - 1);
         int step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 30 : 1;
         if (e.Key == Key.Left)
@@ -91,7 +91,7 @@ public sealed class PingGraph : FrameworkElement
             return;
 
         e.Handled = true;
-        FocusTime(_d.Samples[cur].T);
+        FocusTime(_data.Samples[cur].T);
     }
 
     private FormattedText Text(string t, double size, Brush brush, bool bold = false,
@@ -147,14 +147,14 @@ public sealed class PingGraph : FrameworkElement
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, w, h));
         if (w <= 0 || h <= 0)
             return;
-        if (_d is null || _s is null || _d.Samples.Count == 0)
+        if (_data is null || _summary is null || _data.Samples.Count == 0)
         {
             DrawText(dc, "هنوز داده‌ای ثبت نشده", w / 2, h / 2, TextBrush, TextAlignment.Center, 13, dir: FlowDirection.RightToLeft);
             return;
         }
 
-        List<Sample> samples = _d.Samples;
-        MatchSummary s = _s;
+        List<Sample> samples = _data.Samples;
+        MatchSummary s = _summary;
         double tmax = Math.Max(60, samples[^1].T);
         List<double> vals = s.Game.OfType<double>().Concat(s.Tun.OfType<double>()).ToList();
         double peak = vals.Count > 0 ? vals.Max() : 100;
@@ -262,7 +262,7 @@ public sealed class PingGraph : FrameworkElement
         List<string> lines = ["دقیقه " + Fmt.Iso(Fmt.Clock(sample.T))];
         if (s.HasGame)
             lines.Add($"پینگ بازی: {(gv is { } gg ? Fmt.Ms(gg) : "بدون پاسخ")}");
-        lines.Add((_d.Mode == "direct" ? "روتر: " : "تونل: ")
+        lines.Add((_data.Mode == "direct" ? "روتر: " : "تونل: ")
                   + (sample.Tunnel is null ? "بدون پاسخ" : Fmt.Ms(sample.Tunnel.Value)));
         int boxH = 12 + 20 * lines.Count;
         double boxX = cx + 12 + 150 < w ? cx + 12 : cx - 12 - 150;

@@ -147,7 +147,7 @@ public sealed class Engine
         if (Prefs.LastHost is { } h) WinNet.HostRouteDel(h);
     }
 
-    private void ConfigureEfb0()
+    private void ConfigureAwgIf()
     {
         string cip = ClientIp;
         int mtu = _cfg?.Mtu ?? 1160;
@@ -241,7 +241,7 @@ public sealed class Engine
             }
         }
         Awg.Configure(AwgIf, _cfg!, withFec ? SpeederLocal : DirectEp);
-        ConfigureEfb0();
+        ConfigureAwgIf();
         return withFec;
     }
 

@@ -75,7 +75,7 @@ public sealed class Recorder
             }
             else if (gamePids.Count > 0)
             {
-                foreach (var (pid, proto, ip, port) in WinNet.TcpConnections())
+                foreach (var (pid, _, ip, port) in WinNet.TcpConnections())
                 {
                     if (!gamePids.Contains(pid) || port is < MatchPortMin or > MatchPortMax) continue;
                     var k = (ip, "tcp", port);
@@ -148,15 +148,15 @@ public sealed class Recorder
             return;
         }
 
-        double? game, inEdge, outEdge;
+        double? tcp, icmp, tunnel;
         if (s.Mode == "awg")
         {
             // مسیر تونل: میانبر مودم + کنترل مقصد هر دو روی اینترفیس تونل
             string target = _rec!.Target!, src = s.ClientIp!, gw = _engine.TunGw;
             var tA = Task.Run(() => WinNet.IcmpPing(target, src));
             var tB = Task.Run(() => WinNet.IcmpPing(gw, src));
-            game = WinNet.TcpRtt(target, src) ?? WinNet.TcpPing(target, _targetPort, src, 0.9);
-            inEdge = tA.Result; outEdge = tB.Result;
+            tcp = WinNet.TcpRtt(target, src) ?? WinNet.TcpPing(target, _targetPort, src, 0.9);
+            icmp = tA.Result; tunnel = tB.Result;
         }
         else
         {
@@ -166,11 +166,11 @@ public sealed class Recorder
             var u = _engine.Uplink;
             var tA = Task.Run<double?>(() => target.Contains(':') ? null : WinNet.IcmpPing(target, u?.Src));
             var tB = Task.Run<double?>(() => u == null ? null : WinNet.IcmpPing(u.Gateway, u.Src));
-            game = WinNet.TcpRtt(target, u?.Src) ?? WinNet.TcpPing(target, port, target.Contains(':') ? null : u?.Src, 0.9);
-            inEdge = tA.Result; outEdge = tB.Result;
+            tcp = WinNet.TcpRtt(target, u?.Src) ?? WinNet.TcpPing(target, port, target.Contains(':') ? null : u?.Src, 0.9);
+            icmp = tA.Result; tunnel = tB.Result;
         }
         double rel = Math.Max(0, Math.Round(now - _rec!.Start, 1));
-        var sample = new Sample(rel, inEdge, game, outEdge);
+        var sample = new Sample(rel, icmp, tcp, tunnel);
         _rec.Samples.Add(sample);
         if (_rec.Samples.Count % 10 == 1) Save();
         Live = new LiveInfo(true, NameOf(_rec), _rec.Start, rel, _rec.Target, sample);

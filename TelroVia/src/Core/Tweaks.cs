@@ -15,7 +15,7 @@ public sealed class Tweaks
     private static readonly string StateFile = Path.Combine(Paths.Run, "wifi-guard.txt");
     private const double WifiGuardAfter = 45;
 
-    private readonly Engine _e;
+    private readonly Engine _engine;
     private readonly Action<string> _log;
     private readonly Action<string, string> _toast;
     private readonly HashSet<int> _boosted = [];
@@ -27,7 +27,7 @@ public sealed class Tweaks
     private bool _heavyWarned;
 
     public Tweaks(Engine e, Action<string> log, Action<string, string> toast)
-    { _e = e; _log = log; _toast = toast; }
+    { _engine = e; _log = log; _toast = toast; }
 
     private static long? UplinkBytes(int ifIndex)
     {
@@ -83,15 +83,15 @@ public sealed class Tweaks
     /// <summary>Called every few seconds: the Wi-Fi guard, the heavy-traffic warning and the game priority boost.</summary>
     public void Tick()
     {
-        var live = _e.Recorder?.Live ?? LiveInfo.Idle;
+        var live = _engine.Recorder?.Live ?? LiveInfo.Idle;
         var now = DateTime.UtcNow;
-        var up = _e.Uplink ?? WinNet.FindUplink();
+        var up = _engine.Uplink ?? WinNet.FindUplink();
         if (live.Active) _lastMatch = now;
 
         // Wi-Fi guard: after 45 s of a live match on Wi-Fi, background scanning stops; back 5 min after the match
-        if (_e.Prefs.WifiGuard && live.Active && live.Elapsed >= WifiGuardAfter && up is { Wifi: true } && _wifiOff == null)
+        if (_engine.Prefs.WifiGuard && live.Active && live.Elapsed >= WifiGuardAfter && up is { Wifi: true } && _wifiOff == null)
             WifiScan(up.Alias, false);
-        else if (_wifiOff != null && (!_e.Prefs.WifiGuard || (!live.Active && now - _lastMatch >= WifiRestoreGrace)))
+        else if (_wifiOff != null && (!_engine.Prefs.WifiGuard || (!live.Active && now - _lastMatch >= WifiRestoreGrace)))
             RestoreWifi();
 
         // heavy traffic on the uplink during a match (downloads, streams) is warned about once per match
@@ -113,7 +113,7 @@ public sealed class Tweaks
         else if (!live.Active) { _last = null; _heavyTicks = 0; _heavyWarned = false; }
 
         // game priority: each running game process once
-        if (!_e.Prefs.GamePriority) return;
+        if (!_engine.Prefs.GamePriority) return;
         var pids = WinNet.PidsByName([Plan.GameExe]).Select(p => p.Pid).ToHashSet();
         _boosted.IntersectWith(pids);
         foreach (var pid in pids.Where(p => !_boosted.Contains(p)))

@@ -208,12 +208,12 @@ public sealed partial class HomeView : UserControl, IView
                 if (c.Mode == "awg") mode = Fmt.Iso(mode) + (c.Routing == "all" ? " · همه‌ی ترافیک" : " · فقط بازی و Steam");
             }
             DMode.Text = mode;
-            DHs.Text = c.Up && c.Mode == "awg" ? (c.HandshakeAge is not null ? $"{c.HandshakeAge} ثانیه پیش" : "هنوز انجام نشده") : "—";
-            DTx.Text = c.Up && c.Mode == "awg" ? Fmt.Iso($"{Fmt.Bytes(c.Rx)} / {Fmt.Bytes(c.Tx)}") : "—";
+            DHandshake.Text = c.Up && c.Mode == "awg" ? (c.HandshakeAge is not null ? $"{c.HandshakeAge} ثانیه پیش" : "هنوز انجام نشده") : "—";
+            DRxTx.Text = c.Up && c.Mode == "awg" ? Fmt.Iso($"{Fmt.Bytes(c.Rx)} / {Fmt.Bytes(c.Tx)}") : "—";
 
-            var u2 = s.Usage;
-            DUsage.Text = $"امروز {Fmt.Size(u2.Today)} · این ماه {Fmt.Size(u2.Month)} " +
-                          $"(دریافت {Fmt.Size(u2.MonthRx)}، ارسال {Fmt.Size(u2.MonthTx)})";
+            var usage = s.Usage;
+            DUsage.Text = $"امروز {Fmt.Size(usage.Today)} · این ماه {Fmt.Size(usage.Month)} " +
+                          $"(دریافت {Fmt.Size(usage.MonthRx)}، ارسال {Fmt.Size(usage.MonthTx)})";
 
             bool broken = c.Game > 0 && c.Bypass > 0;
             DGame.Foreground = broken ? (Brush)FindResource("Warn") : (Brush)FindResource("Muted");
@@ -241,12 +241,12 @@ public sealed partial class HomeView : UserControl, IView
 
             // مسیر اتصال
             var prefs = _w.Svc.Prefs;
-            var mode2 = prefs.Mode;
-            ModeAwg.IsChecked = mode2 == "awg";
-            ModeDirect.IsChecked = mode2 == "direct";
+            var preferred = prefs.Mode;
+            ModeAwg.IsChecked = preferred == "awg";
+            ModeDirect.IsChecked = preferred == "direct";
             bool imported = active is { Imported: true };
             bool importedAll = imported && (prefs.ImportedRouting ?? "all") == "all";
-            ModeHintText.Text = ModeHint(mode2, importedAll) + (c.Up ? " — از اتصال بعدی اعمال می‌شود" : "");
+            ModeHintText.Text = ModeHint(preferred, importedAll) + (c.Up ? " — از اتصال بعدی اعمال می‌شود" : "");
             RoutingRow.Visibility = imported ? Visibility.Visible : Visibility.Collapsed;
             if (imported)
             {

@@ -14,7 +14,7 @@ public sealed class TicketView : UserControl, IView
     private readonly TextBox _reply;
     private readonly TextBlock _err = Form.Err();
     private string _id = "";
-    private TicketThread? _t;
+    private TicketThread? _thread;
     private bool _busy;
 
     public TicketView(MainWindow w)
@@ -30,13 +30,13 @@ public sealed class TicketView : UserControl, IView
     }
 
     public string Title => "تیکت";
-    public IReadOnlyList<TopAction> Actions => _t is { Ticket.Status: not "closed" }
+    public IReadOnlyList<TopAction> Actions => _thread is { Ticket.Status: not "closed" }
         ? new[] { new TopAction("refresh", "به‌روزرسانی", () => _ = Load()), new TopAction("lock", "بستن تیکت", () => _ = Close(), true) }
         : new[] { new TopAction("refresh", "به‌روزرسانی", () => _ = Load()) };
 
     public void Open(string id)
     {
-        if (_id != id) { _t = null; _root.Children.Clear(); _reply.Text = ""; }
+        if (_id != id) { _thread = null; _root.Children.Clear(); _reply.Text = ""; }
         _id = id;
     }
 
@@ -49,11 +49,11 @@ public sealed class TicketView : UserControl, IView
         _busy = true;
         try
         {
-            if (_t == null) _root.Children.Add(new TextBlock { Style = Build.StyleOf("Hint"), Text = "در حال گرفتن تیکت…", HorizontalAlignment = HorizontalAlignment.Center });
+            if (_thread == null) _root.Children.Add(new TextBlock { Style = Build.StyleOf("Hint"), Text = "در حال گرفتن تیکت…", HorizontalAlignment = HorizontalAlignment.Center });
             var (t, err) = await _w.Svc.Ticket(id);
             if (id != _id) return; // تیکت دیگری باز شده؛ finally آن را می‌گیرد
-            if (t == null) { if (_t == null) _root.Children.Clear(); _w.Toast(err?.Message ?? "تیکت گرفته نشد", "error"); return; }
-            _t = t;
+            if (t == null) { if (_thread == null) _root.Children.Clear(); _w.Toast(err?.Message ?? "تیکت گرفته نشد", "error"); return; }
+            _thread = t;
             Render();
         }
         finally { _busy = false; if (id != _id) _ = Load(); }
@@ -61,7 +61,7 @@ public sealed class TicketView : UserControl, IView
 
     private void Render()
     {
-        var t = _t!;
+        var t = _thread!;
         _root.Children.Clear();
 
         // سرایند تیکت
@@ -93,7 +93,7 @@ public sealed class TicketView : UserControl, IView
 
     private async Task Send()
     {
-        if (_busy || _t == null) return;
+        if (_busy || _thread == null) return;
         Form.ShowErr(_err, null);
         var body = _reply.Text.Trim();
         if (body.Length is < 2 or > 4000) { Form.ShowErr(_err, "پیام را بنویس (حداکثر ۴۰۰۰ حرف)"); return; }
@@ -111,7 +111,7 @@ public sealed class TicketView : UserControl, IView
 
     private async Task Close()
     {
-        if (_busy || _t == null) return;
+        if (_busy || _thread == null) return;
         if (!await _w.Confirm("تیکت بسته شود؟", "اگر بعداً پیام تازه‌ای بفرستی، دوباره باز می‌شود.", "بستن")) return;
         _busy = true;
         try
