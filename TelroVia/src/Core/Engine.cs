@@ -18,7 +18,7 @@ public sealed class Engine
     public const string TunIf = "TelroViaTUN";
     public const string SpeederLocal = "127.0.0.1:4096";
     public const string FakeIpNet = "198.18.0.0/15";
-    public const string GameExe = "eFootball.exe";
+    public const string GameExe = Plan.GameExe;
     public const string DirectMode = "direct";
     public const string DirectName = "اینترنت مستقیم";
     public const string DirectPingFallback = "1.1.1.1";
@@ -48,8 +48,8 @@ public sealed class Engine
     public Prefs Prefs { get; }
     public Recorder? Recorder { get; set; }
 
-    public string ClientIp => _cfg?.Address ?? "10.66.0.2";
-    public string TunGw => _cfg?.Dns ?? "10.66.0.1";
+    public string ClientIp => _cfg?.Address ?? Plan.LegacyClientIp;
+    public string TunGw => _cfg?.Dns ?? Plan.TunServerIp;
 
     public Engine(Action<string> log)
     {
@@ -150,14 +150,14 @@ public sealed class Engine
     private void ConfigureAwgIf()
     {
         string cip = ClientIp;
-        int mtu = _cfg?.Mtu ?? 1160;
+        int mtu = _cfg?.Mtu ?? Plan.Mtu;
         var r = WinNet.PowerShell(
             "$a='efb0'; $n=0; while(-not (Get-NetAdapter -Name $a -EA SilentlyContinue) -and $n -lt 50){Start-Sleep -Milliseconds 100; $n++};" +
             "Get-NetIPAddress -InterfaceAlias $a -AddressFamily IPv4 -EA SilentlyContinue | Remove-NetIPAddress -Confirm:$false -EA SilentlyContinue;" +
             "Get-NetRoute -InterfaceAlias $a -AddressFamily IPv4 -EA SilentlyContinue | Remove-NetRoute -Confirm:$false -EA SilentlyContinue;" +
             $"Set-NetIPInterface -InterfaceAlias $a -AddressFamily IPv4 -Dhcp Disabled -NlMtuBytes {mtu} -InterfaceMetric 9000" +
                 " -PolicyStore ActiveStore -EA Stop;" +
-            $"New-NetIPAddress -InterfaceAlias $a -IPAddress {PsQuote(cip)} -PrefixLength {(16)} -PolicyStore ActiveStore -EA Stop | Out-Null;" +
+            $"New-NetIPAddress -InterfaceAlias $a -IPAddress {PsQuote(cip)} -PrefixLength {Plan.TunPrefix} -PolicyStore ActiveStore -EA Stop | Out-Null;" +
             "New-NetRoute -InterfaceAlias $a -DestinationPrefix 0.0.0.0/0 -NextHop 0.0.0.0 -RouteMetric 9000 -PolicyStore ActiveStore -EA Stop | Out-Null;" +
             "Set-DnsClient -InterfaceAlias $a -RegisterThisConnectionsAddress $false -EA SilentlyContinue;" +
             "Disable-NetAdapterBinding -Name $a -ComponentID ms_tcpip6 -EA SilentlyContinue;" +
@@ -172,7 +172,7 @@ public sealed class Engine
 
     private void Nrpt(bool on)
     {
-        string script = "Get-DnsClientNrptRule | Where-Object Comment -eq 'TelroVia' | ForEach-Object { Remove-DnsClientNrptRule -Name $_.Name -Force };";
+        string script = $"Get-DnsClientNrptRule | Where-Object Comment -eq '{NrptTag}' | ForEach-Object {{ Remove-DnsClientNrptRule -Name $_.Name -Force }};";
         if (on)
         {
             string gw = TunGw;
@@ -198,7 +198,7 @@ public sealed class Engine
     // ---------- direct AmneziaWG + optional UDPspeeder transport ----------
 
     private string DirectEp => $"{_cfg!.Host}:{_awgPort}";
-    private int _awgPort = 27016;
+    private int _awgPort = Plan.AwgPort;
 
     private bool DirectAlive()
     {
@@ -251,7 +251,7 @@ public sealed class Engine
         if (!_cfg!.HasFec) throw new InvalidOperationException("این کانفیگ FEC ندارد");
         const string name = "speeder";
         string exe = Paths.Binary("speederv2.exe");
-        var args = new List<string> { "-c", "-l127.0.0.1:4096", $"-r{_cfg.Host}:{_cfg.FecPort}" };
+        var args = new List<string> { "-c", "-l" + SpeederLocal, $"-r{_cfg.Host}:{_cfg.FecPort}" };
         args.AddRange(Plan.SpeederFec);
         args.Add("-k");
         args.Add(_cfg.FecKey!);
@@ -298,7 +298,7 @@ public sealed class Engine
         var rules = new JsonArray
         {
             new JsonObject { ["inbound"] = new JsonArray { "probe-in" }, ["outbound"] = "tunnel" },
-            new JsonObject { ["ip_cidr"] = new JsonArray { "10.66.0.0/16" }, ["outbound"] = "tunnel" },
+            new JsonObject { ["ip_cidr"] = new JsonArray { Plan.TunNet }, ["outbound"] = "tunnel" },
         };
         JsonArray Procs() => new(Plan.GameProcesses.Select(t => (JsonNode)t).ToArray());
 

@@ -72,7 +72,7 @@ namespace TelroVia.Core
         public static IEnumerable<int> GamePids { set => _pids = value.ToArray(); }
 
         /// بازهٔ پورت‌های رسمی بازی.
-        private static bool InMatchRange(int port) => port >= 5730 && port <= 5739;
+        private static bool InMatchRange(int port) => port >= Engine.MatchPortMin && port <= Engine.MatchPortMax;
 
         /// <summary>
         /// Returns true if a session is already running or was just started. It returns false on a

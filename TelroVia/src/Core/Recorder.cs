@@ -8,7 +8,7 @@ namespace TelroVia.Core;
 /// </summary>
 public sealed class Recorder
 {
-    private const int MatchPortMin = 5730, MatchPortMax = 5739;
+    private const int MatchPortMin = Engine.MatchPortMin, MatchPortMax = Engine.MatchPortMax;
     private const double MatchTimeout = 20, MinMatch = 60;
     private const int KeepMatches = 200;
 
@@ -62,7 +62,7 @@ public sealed class Recorder
         {
             // مسابقه مستقیم: فلوها از دسترسی جزئیِ ETW نود (پروسس، سایز واقعی، زمان)؛
             // fallback اگر ETW در دسترس نباشد
-            var gamePids = WinNet.PidsByName(["eFootball.exe"]).Select(p => p.Pid).ToHashSet();
+            var gamePids = WinNet.PidsByName([Plan.GameExe]).Select(p => p.Pid).ToHashSet();
             EtwNet.GamePids = gamePids;
             if (EtwNet.Running)
             { 
@@ -87,7 +87,7 @@ public sealed class Recorder
         foreach (var c in direct ? new JsonArray() : _engine.Connections())
         {
             var meta = c?["metadata"];
-            if (!string.Equals(Path.GetFileName(JsonFile.Str(meta, "processPath") ?? ""), "eFootball.exe",
+            if (!string.Equals(Path.GetFileName(JsonFile.Str(meta, "processPath") ?? ""), Plan.GameExe,
                     StringComparison.OrdinalIgnoreCase)) continue;
             int port = (int?)JsonFile.Num(meta, "destinationPort") ?? 0;
             if (port is < MatchPortMin or > MatchPortMax) continue;

@@ -20,9 +20,9 @@ public sealed record TunnelConfig
     public required string PrivateKey { get; init; }
     public required string Address { get; init; }
     /// <summary>آدرس DNS تونل (IPv4)؛ پیش\u200Cفرض 10.66.0.1.</summary>
-    public string Dns { get; init; } = "10.66.0.1";
-    public int Mtu { get; init; } = 1160;
-    public int AwgPort { get; init; } = 27016;
+    public string Dns { get; init; } = Plan.TunServerIp;
+    public int Mtu { get; init; } = Plan.Mtu;
+    public int AwgPort { get; init; } = Plan.AwgPort;
     public int[] AltPorts { get; init; } = Plan.AwgAltPorts;
     public int? FecPort { get; init; }
     public string? FecKey { get; init; }
@@ -43,7 +43,7 @@ public sealed record TunnelConfig
             PresharedKey = c.PresharedKey,
             PrivateKey = c.PrivateKey,
             Address = c.Address,
-            Mtu = c.Mtu ?? 1160,
+            Mtu = c.Mtu ?? Plan.Mtu,
             AwgPort = c.EndpointPort,
             AltPorts = m?.Alt ?? Plan.AwgAltPorts,
             FecPort = m?.HasFec == true ? m.FecPort : null,
@@ -53,7 +53,7 @@ public sealed record TunnelConfig
             Routing = routing is "all" or "game" ? routing
                      : m?.Routing ?? "all",
             // IP سرور DNS؛ بدون آن به 10.66.0.1 برمی\u200Cگردد.
-            Dns = c.Dns ?? "10.66.0.1",
+            Dns = c.Dns ?? Plan.TunServerIp,
         };
     }
 
@@ -101,9 +101,9 @@ public sealed record TunnelConfig
             PrivateKey = privateKey,
             Address = addr,
             // اگر API مقدارش را نفرستاد یا خارج بازه باشد، به 1160 برمی\u200Cگردد.
-            Mtu = JsonFile.Num(j, "mtu") is { } m && m is >= 576 and <= 1500 ? (int)m : 1160,
-            Dns = JsonFile.Str(j, "dns") is { } d && AwgConfFormat.IsIPv4(d) ? d : "10.66.0.1",
-            AwgPort = JsonFile.Num(j, "awgPort") is { } p && p is > 0 and < 65536 ? (int)p : 27016,
+            Mtu = JsonFile.Num(j, "mtu") is { } m && m is >= 576 and <= 1500 ? (int)m : Plan.Mtu,
+            Dns = JsonFile.Str(j, "dns") is { } d && AwgConfFormat.IsIPv4(d) ? d : Plan.TunServerIp,
+            AwgPort = JsonFile.Num(j, "awgPort") is { } p && p is > 0 and < 65536 ? (int)p : Plan.AwgPort,
             AltPorts = alt,
             FecPort = fp, FecKey = fk, Awg = awg,
             Routing = routing == "all" ? "all" : "game",

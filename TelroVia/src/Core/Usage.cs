@@ -130,7 +130,7 @@ public sealed class Usage
                 if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up
                     || ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback
                     || ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel
-                    || ni.Name == "efb0" || ni.Name == "TelroViaTUN")
+                    || ni.Name == Engine.AwgIf || ni.Name == Engine.TunIf)
                     continue;
                 System.Net.NetworkInformation.IPInterfaceStatistics s = ni.GetIPStatistics();
                 c[ni.Id] = (s.BytesReceived, s.BytesSent);

@@ -31,7 +31,7 @@ public static class WinNet
 
     static bool IsTunnel(NetworkInterface n) =>
         n.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel
-        || n.Name.Equals("efb0", StringComparison.OrdinalIgnoreCase) || n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase);
+        || n.Name.Equals(Engine.AwgIf, StringComparison.OrdinalIgnoreCase) || n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase);
 
     static Uplink? UplinkOf(int ifIndex, string gateway)
     {
