@@ -121,12 +121,12 @@ public partial class MainWindow : Window, IShell
         Main.ScrollToTop();
         CloseDrawer();
         view.Opacity = 0;
-        var slide = new System.Windows.Media.TranslateTransform(0, 6);
+        var slide = new TranslateTransform(0, 6);
         view.RenderTransform = slide;
         var dur = TimeSpan.FromMilliseconds(240);
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         view.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, dur) { EasingFunction = ease });
-        slide.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, new DoubleAnimation(6, 0, dur) { EasingFunction = ease });
+        slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(6, 0, dur) { EasingFunction = ease });
         ((IView)view).OnShown();
     }
 
@@ -180,7 +180,7 @@ public partial class MainWindow : Window, IShell
 
     // ---------------- پیمایش اسکرول ----------------
     public void ScrollToTop() => Main.ScrollToTop();
-    public void ScrollToEnd() => Dispatcher.BeginInvoke(Main.ScrollToEnd, System.Windows.Threading.DispatcherPriority.Background);
+    public void ScrollToEnd() => Dispatcher.BeginInvoke(Main.ScrollToEnd, DispatcherPriority.Background);
     public bool IsScrolledToEnd() => Main.VerticalOffset + Main.ViewportHeight >= Main.ExtentHeight - 30;
 
     // ---------------- سربرگ ----------------
@@ -198,13 +198,13 @@ public partial class MainWindow : Window, IShell
         Drawer.Width = Math.Min(300, ActualWidth * 0.84);
         DrawerLayer.Visibility = Visibility.Visible;
         var dur = TimeSpan.FromMilliseconds(240);
-        DrawerSlide.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty,
+        DrawerSlide.BeginAnimation(TranslateTransform.XProperty,
             new DoubleAnimation(-Drawer.Width, 0, dur) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         Scrim.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, dur));
         Dispatcher.BeginInvoke(() =>
         {
             ((StackPanel)Drawer.Child).Children.OfType<Button>().FirstOrDefault()?.Focus();
-        }, System.Windows.Threading.DispatcherPriority.Input);
+        }, DispatcherPriority.Input);
     }
 
     void CloseDrawer() => DrawerLayer.Visibility = Visibility.Collapsed;
@@ -233,7 +233,7 @@ public partial class MainWindow : Window, IShell
         ModalCard.MaxWidth = 380;
         Modal.Visibility = Visibility.Visible;
         Modal.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150)));
-        Dispatcher.BeginInvoke(() => ModalCancel.Focus(), System.Windows.Threading.DispatcherPriority.Input);
+        Dispatcher.BeginInvoke(() => ModalCancel.Focus(), DispatcherPriority.Input);
         return _modal.Task;
     }
 

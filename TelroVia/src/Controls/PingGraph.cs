@@ -225,14 +225,14 @@ public sealed class PingGraph : FrameworkElement
         {
             Pen gamePen = new(GameBrush, 2.2) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             Polyline(dc, samples.Select((x, i) =>
-                s.Game[i] is { } g ? new Point(X(x.T), Y(s.Game[i]!.Value)) : (Point?)null), gamePen);
+                s.Game[i] is { } g ? new Point(X(x.T), Y(g)) : (Point?)null), gamePen);
         }
 
         double? cursor = null;
         if (_hover is { } hx && hx >= left && hx <= w - right)
             cursor = (hx - left) / pw * tmax;
         else if (_pinned is { } pn)
-            cursor = _pinned;
+            cursor = pn;
         if (cursor is null)
         {
             _cursorIndex = null;

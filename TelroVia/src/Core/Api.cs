@@ -18,8 +18,8 @@ public sealed class ClientApi : JsonApi
 
     public static string DefaultBase()
     {
-        var v = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        var v = Assembly.GetExecutingAssembly()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "ApiBase")?.Value;
         return string.IsNullOrWhiteSpace(v)
             ? "https://service.example" : v.TrimEnd('/');

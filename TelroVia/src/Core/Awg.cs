@@ -19,7 +19,7 @@ public static class Awg
     private const string PipePrefix = @"ProtectedPrefix\Administrators\AmneziaWG\";
 
     private static string HexKey(string b64) =>
-        System.Convert.ToHexStringLower(System.Convert.FromBase64String(b64));
+        Convert.ToHexStringLower(Convert.FromBase64String(b64));
 
     /// <summary>
     /// One UAPI round-trip. Reads until the pipe closes or the reply ends
@@ -28,7 +28,7 @@ public static class Awg
     /// </summary>
     private static string Talk(string iface, string request, double timeout = 5)
     {
-        var deadline = System.DateTime.UtcNow.AddSeconds(timeout);
+        var deadline = DateTime.UtcNow.AddSeconds(timeout);
         while (true)
         {
             try
@@ -52,11 +52,11 @@ public static class Awg
                 }
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
-            catch (System.Exception ex) when (ex is IOException or System.TimeoutException
-                                              or System.UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or TimeoutException
+                                              or UnauthorizedAccessException)
             {
-                if (System.DateTime.UtcNow > deadline) throw;
-                System.Threading.Thread.Sleep(100);
+                if (DateTime.UtcNow > deadline) throw;
+                Thread.Sleep(100);
             }
         }
     }
@@ -77,8 +77,8 @@ public static class Awg
         if (!reply.Contains("errno=0"))
         {
             var tail = reply.Trim();
-            throw new System.InvalidOperationException(
-                $"AmneziaWG rejected the config: {tail[System.Math.Max(0, tail.Length - 120)..]}");
+            throw new InvalidOperationException(
+                $"AmneziaWG rejected the config: {tail[Math.Max(0, tail.Length - 120)..]}");
         }
     }
 
@@ -91,7 +91,7 @@ public static class Awg
         };
         foreach (var key in Plan.AwgParamOrder)
         {
-            var kv = System.Linq.Enumerable.FirstOrDefault(cfg.Awg, x => x.Key == key);
+            var kv = cfg.Awg.FirstOrDefault(x => x.Key == key);
             if (kv.Key != null) lines.Add((key.ToLowerInvariant(), kv.Value));
         }
         lines.Add(("public_key", HexKey(cfg.ServerPublicKey)));
@@ -136,7 +136,7 @@ public static class Awg
         int.TryParse(fields.GetValueOrDefault("listen_port"), out var port);
 
         return new AwgInfo(
-            HandshakeAge: last == 0 ? null : System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() - last,
+            HandshakeAge: last == 0 ? null : DateTimeOffset.UtcNow.ToUnixTimeSeconds() - last,
             Rx: rx,
             Tx: tx,
             Endpoint: fields.GetValueOrDefault("endpoint", ""),

@@ -205,7 +205,7 @@ public sealed class Engine
         int main = _cfg!.AwgPort;
         var candidates = new List<int> { main };
         candidates.AddRange(_cfg.AltPorts.Where(x => x != main));
-        foreach (int port in candidates.ToArray())
+        foreach (int port in candidates)
         {
             if (port != _awgPort)
             {
@@ -315,7 +315,7 @@ public sealed class Engine
             rules.Add(new JsonObject { ["ip_is_private"] = true, ["outbound"] = DirectMode });
             rules.Add(new JsonObject { ["process_name"] = Procs(), ["outbound"] = "tunnel" });
         }
-        var cfg = new JsonObject
+        return new JsonObject
         {
             ["log"] = new JsonObject
             {
@@ -359,7 +359,6 @@ public sealed class Engine
                 },
             },
         };
-        return cfg;
     }
 
     private void SingboxUp()
@@ -809,8 +808,8 @@ public sealed class Engine
         var st = State;
         if (st.Up && st.Mode == "awg")
         {
-            if (GamePing(ClientIp) is var g && g is not null)
-                return new PingResult(g.Value.AvgMs, true, Now(), null, null, g.Value.Host);
+            if (GamePing(ClientIp) is { } g)
+                return new PingResult(g.AvgMs, true, Now(), null, null, g.Host);
             return new PingResult(WinNet.PingStats(TunGw, 5, ClientIp, 0.2).Avg, true, Now());
         }
         var up = Uplink ?? WinNet.FallbackUplink();

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 
 namespace TelroVia.Core;
@@ -124,19 +125,19 @@ public sealed class Usage
         Dictionary<string, (long Rx, long Tx)> c = new();
         try
         {
-            foreach (System.Net.NetworkInformation.NetworkInterface ni in
-                     System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            foreach (NetworkInterface ni in
+                     NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up
-                    || ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback
-                    || ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel
+                if (ni.OperationalStatus != OperationalStatus.Up
+                    || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback
+                    || ni.NetworkInterfaceType == NetworkInterfaceType.Tunnel
                     || ni.Name == Engine.AwgIf || ni.Name == Engine.TunIf)
                     continue;
-                System.Net.NetworkInformation.IPInterfaceStatistics s = ni.GetIPStatistics();
+                IPInterfaceStatistics s = ni.GetIPStatistics();
                 c[ni.Id] = (s.BytesReceived, s.BytesSent);
             }
         }
-        catch (System.Net.NetworkInformation.NetworkInformationException)
+        catch (NetworkInformationException)
         {
         }
         return c;

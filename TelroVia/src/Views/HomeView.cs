@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
 using TelroVia.Controls;
 using TelroVia.Core;
 using TelroVia.Ui;
@@ -47,8 +48,8 @@ public sealed partial class HomeView : UserControl, IView
         Power.PreviewMouseLeftButtonUp += (_, _) => PressScale(1);
         Power.MouseLeave += (_, _) => PressScale(1);
         Power.IsEnabledChanged += (_, _) => PowerFace.Opacity = Power.IsEnabled ? 1 : 0.5;
-        Power.MouseEnter += (_, _) => PowerGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, Anim(80, 0.15));
-        Power.MouseLeave += (_, _) => PowerGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, Anim(60, 0.15));
+        Power.MouseEnter += (_, _) => PowerGlow.BeginAnimation(DropShadowEffect.BlurRadiusProperty, Anim(80, 0.15));
+        Power.MouseLeave += (_, _) => PowerGlow.BeginAnimation(DropShadowEffect.BlurRadiusProperty, Anim(60, 0.15));
         UsageTrack.SizeChanged += (_, _) => Render();
     }
 
@@ -79,10 +80,10 @@ public sealed partial class HomeView : UserControl, IView
         var anim = new ColorAnimation(target, TimeSpan.FromMilliseconds(240));
         _state.BeginAnimation(SolidColorBrush.ColorProperty, anim);
         foreach (var g in new[] { PowerGlow, RingGlow, IconGlow })
-            g.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.ColorProperty, new ColorAnimation(target, TimeSpan.FromMilliseconds(240)));
+            g.BeginAnimation(DropShadowEffect.ColorProperty, new ColorAnimation(target, TimeSpan.FromMilliseconds(240)));
 
-        RingGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, null);
-        RingGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, null);
+        RingGlow.BeginAnimation(DropShadowEffect.BlurRadiusProperty, null);
+        RingGlow.BeginAnimation(DropShadowEffect.OpacityProperty, null);
         BusyRotate.BeginAnimation(RotateTransform.AngleProperty, null);
         Ring.Visibility = v == "busy" ? Visibility.Hidden : Visibility.Visible;
         BusyRing.Visibility = v == "busy" ? Visibility.Visible : Visibility.Hidden;
@@ -94,9 +95,9 @@ public sealed partial class HomeView : UserControl, IView
         }
         else if (v == "on")
         {
-            RingGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty,
+            RingGlow.BeginAnimation(DropShadowEffect.BlurRadiusProperty,
                 new DoubleAnimation(22, 34, TimeSpan.FromSeconds(1.6)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } });
-            RingGlow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty,
+            RingGlow.BeginAnimation(DropShadowEffect.OpacityProperty,
                 new DoubleAnimation(0.4, 0.75, TimeSpan.FromSeconds(1.6)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } });
         }
     }

@@ -39,7 +39,7 @@ public sealed class MatchView : UserControl, IView
         legend.Children.Add(LegendItem(new System.Windows.Shapes.Line
         {
             X1 = 0, X2 = 18, Y1 = 1, Y2 = 1, Stroke = Res("Accent"), StrokeThickness = 2,
-            StrokeDashArray = new System.Windows.Media.DoubleCollection { 2.5, 2 }, Width = 18, Height = 3,
+            StrokeDashArray = new DoubleCollection { 2.5, 2 }, Width = 18, Height = 3,
         }, "", _tunLabel));
         legend.Children.Add(LegendItem(new System.Windows.Shapes.Rectangle
         { Width = 3, Height = 11, Fill = Res("Off"), RadiusX = 1, RadiusY = 1 }, "بی‌پاسخ"));
