@@ -86,7 +86,7 @@ public static class Notify
     }
 
     /// <summary>
-    /// What should be announced right now. An unseeded state is BOUND to the existing inbox instead of
+    /// What should be announced right now. An unseeded state is bound to the existing inbox instead of
     /// flooded with old messages; already-seen items are recorded but never raised; in front, everything new
     /// is recorded and the panel shown instead; otherwise at most <see cref="MaxPerCheck"/> per check, oldest first.
     /// </summary>

@@ -23,13 +23,13 @@ namespace TelroVia.Core;
 /// Display name is "eBooster".
 ///
 /// The protocol stays "ebooster:" so every toast ever fired keeps working.
-/// ── Metodo ─────────────────────────────────────────────────────────────
-/// 1. raw activation factory XmlDocument
-/// 2. IXmlDocumentIO.LoadXml → documento toast valido
-/// 3. QueryInterface verso IID Windows.Data.Xml.Dom.IXmlDocument
+/// Steps:
+/// 1. raw activation of an XmlDocument
+/// 2. IXmlDocumentIO.LoadXml → a valid toast document
+/// 3. QueryInterface for IID Windows.Data.Xml.Dom.IXmlDocument
 /// 4. ToastNotificationFactory.CreateToastNotification → toast
 /// 5. ToastNotificationManagerStatics.CreateToastNotifierWithId(AUMID) → notifier
-/// 6. notifier.Show → notifica recapitata
+/// 6. notifier.Show → the toast is delivered
 /// </remarks>
 public static class Toaster
 {
@@ -43,8 +43,8 @@ public static class Toaster
     [DllImport("combase.dll")]
     static extern int RoInitialize(int type);
 
-    /// <summary>Mantiene vivi nella registrazione: AUMID e protocollo. Idempotente: scrive
-    /// l'uguale, mai né crea né cancella altro.</summary>
+    /// <summary>Keeps the AUMID and the protocol registered. Idempotent: it writes the same
+    /// values again and creates or deletes nothing else.</summary>
     public static void Register(string dir)
     {
         // CreateSubKey opens the key if it exists or creates it, so repeated calls overwrite the
@@ -59,7 +59,7 @@ public static class Toaster
             if (System.IO.File.Exists(icon)) r.SetValue("IconUri", icon);
         }
         var exe = System.IO.Path.Combine(dir, "eBoosterNotify.exe");
-        if (!System.IO.File.Exists(exe)) return;   // portabile: niente riscriviamo un percorso mancante
+        if (!System.IO.File.Exists(exe)) return;   // portable copy: no protocol is written for a missing notifier
         using var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + Scheme);
         k.SetValue("", "URL:eBooster");
         // An empty "URL Protocol" value is what marks the key as a URL protocol handler for the
@@ -147,7 +147,7 @@ public static class Toaster
         var raw = nint.Zero;
         try
         {
-            // Il LoadXml fallisce davvero se l'XML non è valido.
+            // LoadXml fails if the XML is not valid.
             var o = Marshal.GetObjectForIUnknown(doc);
             WithString(xml, h => ((IXmlDocumentIO)o).LoadXml(h));
             // Windows.Data.Xml.Dom.IXmlDocument, what CreateToastNotification expects.
