@@ -2,29 +2,30 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Win32;
 using TelroVia.Ui;
 using TelroVia.Views;
 
 namespace TelroVia.Views;
 
-public sealed class ImportView : System.Windows.Controls.UserControl, IView
+public sealed class ImportView : UserControl, IView
 {
     public string Title => "ورود با کانفیگ";
     readonly MainWindow _w;
-    readonly System.Windows.Controls.TextBox _text;
-    readonly System.Windows.Controls.Border _current;
-    readonly System.Windows.Controls.TextBlock _currentName = new() { Style = Build.StyleOf("RowTitle") };
-    readonly System.Windows.Controls.TextBlock _err = Form.Err();
+    readonly TextBox _text;
+    readonly Border _current;
+    readonly TextBlock _currentName = new() { Style = Build.StyleOf("RowTitle") };
+    readonly TextBlock _err = Form.Err();
 
     public ImportView(MainWindow w)
     {
         _w = w;
-        var col = new System.Windows.Controls.StackPanel();
-        col.Children.Add(new System.Windows.Controls.TextBlock { Style = Build.StyleOf("Lead"), Text = $"کانفیگی که ادمین برایت ساخته (فایل {Fmt.Iso(".conf")}، یا متنی که با {Fmt.Iso("# TelroVia:")} یا {Fmt.Iso("[Interface]")} شروع می‌شود) را این‌جا بچسبان یا فایلش را باز کن. رمز داخلش است؛ به کسی نده." });
+        var col = new StackPanel();
+        col.Children.Add(new TextBlock { Style = Build.StyleOf("Lead"), Text = $"کانفیگی که ادمین برایت ساخته (فایل {Fmt.Iso(".conf")}، یا متنی که با {Fmt.Iso("# TelroVia:")} یا {Fmt.Iso("[Interface]")} شروع می‌شود) را این‌جا بچسبان یا فایلش را باز کن. رمز داخلش است؛ به کسی نده." });
 
-        _current = new System.Windows.Controls.Border { Style = Build.StyleOf("Card"), Margin = new Thickness(0, 0, 0, 12), Visibility = Visibility.Collapsed };
-        var rm = new System.Windows.Controls.Button { Style = Build.StyleOf("BtnSm"), Content = "حذف کانفیگ", VerticalAlignment = VerticalAlignment.Center };
+        _current = new Border { Style = Build.StyleOf("Card"), Margin = new Thickness(0, 0, 0, 12), Visibility = Visibility.Collapsed };
+        var rm = new Button { Style = Build.StyleOf("BtnSm"), Content = "حذف کانفیگ", VerticalAlignment = VerticalAlignment.Center };
         rm.Click += async (_, _) =>
         {
             if (!await _w.Confirm("کانفیگ واردشده حذف شود؟", "اگر با این کانفیگ وصل باشی، اتصال قطع می‌شود.", "حذف")) return;
@@ -37,7 +38,7 @@ public sealed class ImportView : System.Windows.Controls.UserControl, IView
             rm, true, "Accent", 64);
         col.Children.Add(_current);
 
-        _text = new System.Windows.Controls.TextBox
+        _text = new TextBox
         {
             Style = Build.StyleOf("Field"),
             AcceptsReturn = true,
@@ -48,26 +49,26 @@ public sealed class ImportView : System.Windows.Controls.UserControl, IView
             FontFamily = (System.Windows.Media.FontFamily)Application.Current.FindResource("Mono"),
             FontSize = 12.5,
             FlowDirection = FlowDirection.LeftToRight,
-            HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        var inner = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
+        var inner = new StackPanel { Margin = new Thickness(16) };
         inner.Children.Add(Form.Labeled("متن کانفیگ", _text, _err));
 
         var row = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 };
-        var paste = new System.Windows.Controls.Button { Style = Build.StyleOf("Btn"), Content = Build.IconText("clipboard", "چسباندن"), Margin = new Thickness(0, 0, 4, 0) };
+        var paste = new Button { Style = Build.StyleOf("Btn"), Content = Build.IconText("clipboard", "چسباندن"), Margin = new Thickness(0, 0, 4, 0) };
         paste.Click += (_, _) => { try { if (Clipboard.ContainsText()) _text.Text = Clipboard.GetText(); } catch (System.Runtime.InteropServices.COMException) { _w.Toast("کلیپ‌بورد در دسترس نبود؛ دوباره امتحان کن", "warn"); } };
-        var open = new System.Windows.Controls.Button { Style = Build.StyleOf("Btn"), Content = Build.IconText("folder-open", "باز کردن فایل"), Margin = new Thickness(4, 0, 4, 0) };
+        var open = new Button { Style = Build.StyleOf("Btn"), Content = Build.IconText("folder-open", "باز کردن فایل"), Margin = new Thickness(4, 0, 4, 0) };
         open.Click += (_, _) => OpenFile();
-        var go = new System.Windows.Controls.Button { Style = Build.StyleOf("BtnPrimary"), Content = "وارد کردن", Margin = new Thickness(4, 0, 0, 0) };
+        var go = new Button { Style = Build.StyleOf("BtnPrimary"), Content = "وارد کردن", Margin = new Thickness(4, 0, 0, 0) };
         go.Click += async (_, _) => await Import();
         row.Children.Add(paste);
         row.Children.Add(open);
         row.Children.Add(go);
         inner.Children.Add(row);
-        col.Children.Add(new System.Windows.Controls.Border { Style = Build.StyleOf("Card"), Child = inner });
+        col.Children.Add(new Border { Style = Build.StyleOf("Card"), Child = inner });
 
-        col.Children.Add(new System.Windows.Controls.TextBlock { Style = Build.StyleOf("Hint"), Text = "با کانفیگ واردشده نیازی به حساب نیست و سقف حجمش را ادمین تعیین می‌کند. در تنظیمات صفحه‌ی اصلی می‌توانی انتخاب کنی همه‌ی ترافیک سیستم از تونل برود یا فقط بازی و Steam." });
+        col.Children.Add(new TextBlock { Style = Build.StyleOf("Hint"), Text = "با کانفیگ واردشده نیازی به حساب نیست و سقف حجمش را ادمین تعیین می‌کند. در تنظیمات صفحه‌ی اصلی می‌توانی انتخاب کنی همه‌ی ترافیک سیستم از تونل برود یا فقط بازی و Steam." });
         Content = col;
     }
 

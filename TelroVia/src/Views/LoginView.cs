@@ -11,34 +11,34 @@ using TelroVia.Views;
 
 namespace TelroVia.Views;
 
-public sealed class LoginView : System.Windows.Controls.UserControl, IView
+public sealed class LoginView : UserControl, IView
 {
     public string Title => "ورود به حساب";
     readonly MainWindow _w;
     readonly TextBox _id = Form.Field(true);
-    readonly System.Windows.Controls.PasswordBox _pass = Form.Password();
+    readonly PasswordBox _pass = Form.Password();
     readonly TextBlock _err = Form.Err();
-    readonly System.Windows.Controls.Button _submit;
+    readonly Button _submit;
 
     public LoginView(MainWindow w)
     {
         _w = w;
-        var col = new System.Windows.Controls.StackPanel();
-        var head = new System.Windows.Controls.StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new(0, 10, 0, 18) };
+        var col = new StackPanel();
+        var head = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 10, 0, 18) };
         head.Children.Add(new Image { Source = new BitmapImage(new Uri("pack://application:,,,/TelroVia.Shared;component/Assets/logo.png")), Width = 96, Height = 96, Margin = new(0, 0, 0, 10) });
-        head.Children.Add(new TextBlock { Text = "ورود به حساب TelroVia", FontSize = 20, FontWeight = FontWeights.ExtraBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-        head.Children.Add(new TextBlock { Text = "با همان ایمیل یا شماره موبایل و رمزی که در سایت ثبت‌نام کردی", Style = Build.StyleOf("RowSub"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, Margin = new(0, 6, 0, 0) });
+        head.Children.Add(new TextBlock { Text = "ورود به حساب TelroVia", FontSize = 20, FontWeight = FontWeights.ExtraBold, HorizontalAlignment = HorizontalAlignment.Center });
+        head.Children.Add(new TextBlock { Text = "با همان ایمیل یا شماره موبایل و رمزی که در سایت ثبت‌نام کردی", Style = Build.StyleOf("RowSub"), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, Margin = new(0, 6, 0, 0) });
         col.Children.Add(head);
 
-        var inner = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
+        var inner = new StackPanel { Margin = new Thickness(16) };
         inner.Children.Add(Form.Labeled("ایمیل یا شماره موبایل", _id, null, "user@mail.example  /  09120000000"));
         inner.Children.Add(Form.Labeled("رمز عبور", _pass, _err));
-        _submit = new System.Windows.Controls.Button { Style = Build.StyleOf("BtnPrimary"), Content = "ورود", IsDefault = true, Margin = new(0, 4, 0, 0) };
+        _submit = new Button { Style = Build.StyleOf("BtnPrimary"), Content = "ورود", IsDefault = true, Margin = new(0, 4, 0, 0) };
         _submit.Click += async (_, _) => await Submit();
         inner.Children.Add(_submit);
-        col.Children.Add(new System.Windows.Controls.Border { Style = Build.StyleOf("Card"), Child = inner });
+        col.Children.Add(new Border { Style = Build.StyleOf("Card"), Child = inner });
 
-        var links = new System.Windows.Controls.WrapPanel { Margin = new(4, 14, 4, 0) };
+        var links = new WrapPanel { Margin = new(4, 14, 4, 0) };
         links.Children.Add(Form.Link("ثبت‌نام در سایت (۲ گیگ رایگان)", () => AppService.OpenUrl(_w.Svc.SiteUrl("/register"))));
         links.Children.Add(Form.Link("فراموشی رمز", () => AppService.OpenUrl(_w.Svc.SiteUrl("/forgot-password"))));
         links.Children.Add(Form.Link("ورود با کانفیگ", () => _w.Go("import", true, true)));

@@ -25,7 +25,7 @@ public sealed class MatchView : UserControl, IView
         Padding = new Thickness(0), Foreground = Res("Muted"), FontSize = 13,
         TextWrapping = TextWrapping.Wrap, SelectionBrush = Res("Accent"),
     };
-    private readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = System.TimeSpan.FromSeconds(2) };
+    private readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(2) };
     private string? _name;
 
     public MatchView(MainWindow w)
@@ -75,7 +75,7 @@ public sealed class MatchView : UserControl, IView
     }
 
     public string Title => "مسابقه";
-    public System.Collections.Generic.IReadOnlyList<TopAction> Actions =>
+    public IReadOnlyList<TopAction> Actions =>
         [new("trash", "حذف این مسابقه", Delete, danger: true)];
 
     public void Open(string name)
@@ -144,10 +144,10 @@ public sealed class MatchView : UserControl, IView
         else
         {
             bool first = true;
-            foreach (var sp in System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(s.Spikes, x => x.Peak + 1000.0 * x.Lost), 15))
+            foreach (var sp in s.Spikes.OrderByDescending(x => x.Peak + 1000.0 * x.Lost).Take(15))
             {
                 string at = Iso(Clock(sp.Start)) + (sp.End == sp.Start ? "" : " تا " + Iso(Clock(sp.End)));
-                var bits = new System.Collections.Generic.List<string>();
+                var bits = new List<string>();
                 if (sp.Peak > 0) bits.Add("پینگ تا " + Ms(sp.Peak));
                 if (sp.Lost > 0) bits.Add($"{sp.Lost} ثانیه بی‌پاسخ");
                 double t = sp.Start;
@@ -174,7 +174,7 @@ public sealed class MatchView : UserControl, IView
         inner.Children.Add(new TextBlock
         {
             Text = val, FontSize = 20, FontWeight = FontWeights.ExtraBold,
-            FlowDirection = FlowDirection.LeftToRight, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            FlowDirection = FlowDirection.LeftToRight, HorizontalAlignment = HorizontalAlignment.Right,
         });
         inner.Children.Add(new TextBlock { Text = label, Foreground = Res("Muted"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap });
         return new Border
@@ -190,7 +190,7 @@ public sealed class MatchView : UserControl, IView
         var name = _name;
         var c = await _w.Confirm("این مسابقه حذف شود؟", When(long.Parse(name[..10])), "حذف");
         if (!c) return;
-        try { await Task.Run(() => Matches.Delete(name)); } catch (System.Exception e) { _w.Toast("حذف نشد: " + e.Message, "error"); }
+        try { await Task.Run(() => Matches.Delete(name)); } catch (Exception e) { _w.Toast("حذف نشد: " + e.Message, "error"); }
         _name = null;
         _w.PopHistory();
         _w.Go("matches", push: false);

@@ -9,22 +9,22 @@ using TelroVia.Views;
 
 namespace TelroVia.Views;
 
-public sealed class MatchesView : System.Windows.Controls.UserControl, IView
+public sealed class MatchesView : UserControl, IView
 {
     public string Title => "گراف مسابقه‌ها";
     readonly MainWindow _w;
-    readonly DispatcherTimer _timer = new() { Interval = System.TimeSpan.FromSeconds(3) };
-    readonly System.Windows.Controls.StackPanel _list = new();
-    readonly System.Windows.Controls.StackPanel _empty = Build.Empty("activity", "هنوز مسابقه‌ای ثبت نشده.");
-    readonly System.Windows.Controls.Border _card;
+    readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(3) };
+    readonly StackPanel _list = new();
+    readonly StackPanel _empty = Build.Empty("activity", "هنوز مسابقه‌ای ثبت نشده.");
+    readonly Border _card;
     string _sig = "";
 
     public MatchesView(MainWindow w)
     {
         _w = w;
-        _card = new System.Windows.Controls.Border { Style = Build.StyleOf("Card"), Child = _list };
-        var col = new System.Windows.Controls.StackPanel();
-        col.Children.Add(new System.Windows.Controls.TextBlock { Style = Build.StyleOf("Lead"), Text = "هر بار که بازی به سرور مسابقه‌ی Konami وصل می‌شود، برنامه هر ثانیه پینگ را ثبت می‌کند (تا وقتی برنامه روشن و برنامه باز است). روی هر مسابقه بزن تا گراف لحظه‌به‌لحظه‌اش را ببینی." });
+        _card = new Border { Style = Build.StyleOf("Card"), Child = _list };
+        var col = new StackPanel();
+        col.Children.Add(new TextBlock { Style = Build.StyleOf("Lead"), Text = "هر بار که بازی به سرور مسابقه‌ی Konami وصل می‌شود، برنامه هر ثانیه پینگ را ثبت می‌کند (تا وقتی برنامه روشن و برنامه باز است). روی هر مسابقه بزن تا گراف لحظه‌به‌لحظه‌اش را ببینی." });
         col.Children.Add(_empty);
         col.Children.Add(_card);
         Content = col;
@@ -37,7 +37,7 @@ public sealed class MatchesView : System.Windows.Controls.UserControl, IView
         _timer.Start();
     }
 
-    async System.Threading.Tasks.Task Load()
+    async Task Load()
     {
         var list = await Task.Run(Matches.List);
         var live = _w.S?.Live is { Active: true } l ? l.File : null;
